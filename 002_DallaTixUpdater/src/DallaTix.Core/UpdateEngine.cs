@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -45,6 +46,61 @@ public sealed class UpdateEngine(HttpClient client, Uri baseUri, Func<bool>? gam
                 process.Dispose();
             }
         }
+    }
+    public async Task UpdateAsync(string root, IProgress<UpdateProgress>? progress, CancellationToken token) {
+        if (gameRunning?.Invoke() ?? IsGameRunning()) {
+            throw new InvalidOperationException("Gra jest uruchomiona. Zamknij ją przed aktualizacją.");
+        }
+        NormalizeSystemEnDirectory(root);
+        byte[] json = await ReadLimitedAsync(client, new Uri(baseUri, "manifest.json"), 64*1024*1024, token);
+        Manifest manifest = JsonSerializer.Deserialize<Manifest>(json, Protocol.Json) ?? throw new InvalidDataException("Nieobsługiwany lub pusty manifest.");
+        ValidateManifest(manifest);
+        var pending = new List<(string Path, GameFile File)>();
+        long total = 0;
+        for (int i = 0; i < manifest.Files.Count; i++) {
+            GameFile file = manifest.Files[i];
+            progress?.Report(new UpdateProgress("Sprawdzanie plików: " + file.Path, 100.0 * i / manifest.Files.Count));
+            string path = SafePaths.Resolve(root, file.Path);
+            if (!await MatchesAsync(path, file, token)) {
+                pending.Add((path, file));
+                total += file.Size;
+            }
+        }
+        long downloaded = 0;
+        Stopwatch clock = Stopwatch.StartNew();
+        byte[] block = new byte[64*1024];
+        foreach ((string path, GameFile file) in pending) {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            string temp = path + ".part";
+            try {
+                using (HttpResponseMessage response = await client.GetAsync(new Uri(baseUri, "objects/" + file.Sha256.ToLowerInvariant()), HttpCompletionOption.ResponseHeadersRead, token)) {
+                    response.EnsureSuccessStatusCode();
+                    await using Stream input = await response.Content.ReadAsStreamAsync(token);
+                    await using var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 128*1024, true);
+                    using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                    long size = 0;
+                    int read;
+                    while ((read = await input.ReadAsync(block, token)) > 0) {
+                        size += read;
+                        if (size > file.Size) {
+                            throw new InvalidDataException("Plik z serwera jest większy niż w manifeście: " + file.Path);
+                        }
+                        hash.AppendData(block, 0, read);
+                        await output.WriteAsync(block.AsMemory(0, read), token);
+                        downloaded += read;
+                        progress?.Report(new UpdateProgress("Pobieranie: " + file.Path, 100.0 * downloaded / total, downloaded, total, downloaded / Math.Max(clock.Elapsed.TotalSeconds, 0.001)));
+                    }
+                    if (size != file.Size || !Convert.ToHexString(hash.GetHashAndReset()).Equals(file.Sha256, StringComparison.OrdinalIgnoreCase)) {
+                        throw new InvalidDataException("Pobrany plik jest uszkodzony: " + file.Path);
+                    }
+                }
+                File.Move(temp, path, true);
+            } catch {
+                File.Delete(temp);
+                throw;
+            }
+        }
+        progress?.Report(new UpdateProgress("Gra jest aktualna, wersja " + manifest.Version + ".", 100));
     }
     public static async Task<byte[]> ReadLimitedAsync(HttpClient client, Uri uri, int max, CancellationToken token) {
         using HttpResponseMessage response = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, token);
