@@ -5,7 +5,7 @@ namespace DallaTix.Core;
 
 public static class Protocol
 {
-    public static readonly Uri Updates = new("https://updates.launcher.example/");
+    public static readonly Uri Updates = new(Environment.GetEnvironmentVariable("DALLATIX_UPDATES") ?? "https://updates.launcher.example/");
     public static readonly JsonSerializerOptions Json = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
