@@ -33,7 +33,7 @@ public class CoreRulesTests
         SafePaths.Validate("system/L2.exe");
         Assert.Equal(Path.Combine(game.Path, "system", "L2.exe"), SafePaths.Resolve(game.Path, "system/L2.exe"));
 
-        Directory.CreateSymbolicLink(Path.Combine(game.Path, "system"), Path.GetTempPath());
+        Directory.CreateSymbolicLink(Path.Combine(game.Path, "system"), Directory.CreateDirectory(Path.Combine(game.Path, "real")).FullName);
         Assert.Throws<IOException>(() => SafePaths.RejectLinks(Path.Combine(game.Path, "system", "L2.exe")));
     }
 
