@@ -77,7 +77,7 @@ public sealed class UpdateEngine(HttpClient client, Uri baseUri, Func<bool>? gam
                     response.EnsureSuccessStatusCode();
                     await using Stream input = await response.Content.ReadAsStreamAsync(token);
                     await using var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 128*1024, true);
-                    using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                    using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                     long size = 0;
                     int read;
                     while ((read = await input.ReadAsync(block, token)) > 0) {
