@@ -47,11 +47,16 @@ public class CoreRulesTests
         M(1, ("system/L2.exe", 1, A), ("system/x", 1, B), ("system/x/y", 1, B)),
     };
 
+    [Fact]
+    public void ValidateManifestAcceptsValidManifest()
+    {
+        UpdateEngine.ValidateManifest(M(1, ("system/L2.exe", 1, A), ("system/x/y", 2, B)));
+    }
+
     [Theory]
     [MemberData(nameof(BadManifests))]
     public void ValidateManifestRejectsBrokenManifests(Manifest manifest)
     {
-        UpdateEngine.ValidateManifest(M(1, ("system/L2.exe", 1, A), ("system/x/y", 2, B)));
         Assert.Throws<InvalidDataException>(() => UpdateEngine.ValidateManifest(manifest));
     }
 

@@ -23,12 +23,11 @@ sealed class TempFolder : IDisposable
 {
     public string Path { get; } = Directory.CreateTempSubdirectory("dallatix-").FullName;
 
-    public string Write(string relative, string content)
+    public void Write(string relative, string content)
     {
         var full = System.IO.Path.Combine(Path, relative);
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(full)!);
         File.WriteAllText(full, content);
-        return full;
     }
 
     public void Dispose() => Directory.Delete(Path, true);

@@ -58,10 +58,9 @@ public class UpdateTests : IDisposable
     [Fact]
     public async Task UpdateRejectsCorruptObjectAndKeepsOldFile()
     {
-        foreach (var key in served.Keys.Where(k => k.StartsWith("objects/")).ToList())
-            served[key] = "bad"u8.ToArray();
+        served[served.Single(o => o.Value.SequenceEqual("new"u8.ToArray())).Key] = "bad"u8.ToArray();
         await Assert.ThrowsAsync<InvalidDataException>(() => Update());
         Assert.Equal("old", Read("system/a.dll"));
-        Assert.Single(Directory.GetFiles(Path.Combine(game.Path, "system")));
+        Assert.Equal(["L2.exe", "a.dll"], Directory.GetFiles(Path.Combine(game.Path, "system")).Select(Path.GetFileName).Order(StringComparer.Ordinal));
     }
 }
